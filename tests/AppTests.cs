@@ -362,8 +362,11 @@ namespace QuareDex.Tests
             Ui.Run(app =>
             {
                 app.WindowState = FormWindowState.Minimized;
+                Ui.Wait(() => app.WindowState == FormWindowState.Minimized);
+                Assert.Equal(FormWindowState.Minimized, app.WindowState);
                 var m = Message.Create(app.Handle, 0x0312, (IntPtr)1, IntPtr.Zero);
                 app.Call("WndProc", m);
+                Ui.Wait(() => app.WindowState == FormWindowState.Normal);
                 Assert.Equal(FormWindowState.Normal, app.WindowState);
             });
         }

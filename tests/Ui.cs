@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -32,16 +31,15 @@ namespace QuareDex.Tests
             });
         }
 
-        //  窓を手前にする係がいないので、ウィンドウマネージャーのように X の入力フォーカスを渡す。
-        [DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr display, IntPtr w, int revert, IntPtr time);
-        [DllImport("libX11.so.6")] static extern int XSync(IntPtr display, bool discard);
         static void Activate(Form f)
         {
-            var x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
-            var display = (IntPtr)x11.GetField("DisplayHandle", Any).GetValue(null);
-            XSetInputFocus(display, f.Handle, 2, IntPtr.Zero);
-            XSync(display, false);
-            for (int i = 0; i < 50 && Form.ActiveForm != f; i++) { Application.DoEvents(); Thread.Sleep(20); }
+            if (Form.ActiveForm != f) f.Activate();
+            Wait(() => Form.ActiveForm == f);
+        }
+        //  ウィンドウマネージャーの返事を待つ。
+        public static void Wait(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); }
         }
 
         public static void Sta(Action body)
@@ -77,6 +75,7 @@ namespace QuareDex.Tests
         }
         public static void Key(this App app, Keys k)
         {
+            Activate(app);
             var m = new Message();
             Assert.True((bool)app.Call("ProcessCmdKey", m, k));
         }
