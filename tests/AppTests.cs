@@ -317,7 +317,7 @@ namespace QuareDex.Tests
             {
                 app.Menu("いつも手前に表示");
                 Assert.True(app.TopMost);
-                Assert.True(((ToolStripMenuItem)app.Field<ToolStripMenuItem>("topItem")).Checked);
+                Assert.True(app.Field<ToolStripMenuItem>("topItem").Checked);
                 Assert.Contains("top=True", File.ReadAllText(Ui.File("settings.txt")));
             });
         }
