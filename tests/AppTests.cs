@@ -267,10 +267,11 @@ namespace QuareDex.Tests
             string txt = Path.Combine(Ui.Data, "テープ.txt"), csv = Path.Combine(Ui.Data, "テープ.csv");
             Ui.Run(app =>
             {
+                Action<string> saveAs = path => Ui.Answer("Save As", f => { Ui.Controls(f).OfType<ComboBox>().Single(c => c.Text.StartsWith("テープ_")).Text = path; Ui.Ok(f, "Save"); });
                 app.Type("1000-250=");
-                Ui.Answer("Save As", f => { Ui.Controls(f).OfType<ComboBox>().Single(c => c.Text.StartsWith("テープ_")).Text = txt; Ui.Ok(f, "Save"); });
+                saveAs(txt);
                 app.Key(Keys.Control | Keys.S);
-                Ui.Answer("Save As", f => { Ui.Controls(f).OfType<ComboBox>().Single(c => c.Text.StartsWith("テープ_")).Text = csv; Ui.Ok(f, "Save"); });
+                saveAs(csv);
                 app.Menu("Excel 用 CSV で保存…");
             });
             var utf8 = new System.Text.UTF8Encoding(true);
