@@ -248,7 +248,7 @@ namespace QuareDex
                   .Append(l.IsTotal ? "" : l.Val.ToString(CultureInfo.InvariantCulture)).Append(sep)
                   .Append(res.Running[i].HasValue ? res.Running[i].Value.ToString(CultureInfo.InvariantCulture) : "")
                   .Append(sep)
-                  .Append(sep == '\t' ? l.Note.Replace('\t', ' ') : Csv(l.Note))
+                  .Append(sep == '\t' ? (l.Note.Length > 0 && "=+-@".IndexOf(l.Note[0]) >= 0 ? "'" : "") + l.Note.Replace('\t', ' ') : Csv(l.Note))
                   .Append("\r\n");
             }
             return sb.ToString();

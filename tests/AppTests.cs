@@ -256,8 +256,9 @@ namespace QuareDex.Tests
                 Assert.Equal("2234.5", Clipboard.GetText());
                 app.Key(Keys.Control | Keys.Shift | Keys.C);
                 Assert.Contains("2,234.5  =", Clipboard.GetText());
+                app.Tape()[0].Note = "=1+1";
                 app.Menu("Excel に貼れる形でコピー");
-                Assert.StartsWith("記号\t数\t途中の答え\tメモ\r\n+\t1234.5\t1234.5\t\r\n", Clipboard.GetText());
+                Assert.StartsWith("記号\t数\t途中の答え\tメモ\r\n+\t1234.5\t1234.5\t'=1+1\r\n", Clipboard.GetText());
             });
         }
 

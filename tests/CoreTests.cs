@@ -78,12 +78,12 @@ namespace QuareDex.Tests
         }
 
         [Fact]
-        public void ToCsv_QuotesFormulaCells_TabsLeaveNotesPlain()
+        public void ToCsv_QuotesFormulaCells_TabsMarkNotesToo()
         {
             var lines = L("+", 5, "×%", 10, "=", 0);
             lines[0].Note = "=SUM(A1)"; lines[1].Note = "@a,\"b\""; lines[2].Note = "-x\ty";
             Assert.Equal("記号,数,途中の答え,メモ\r\n+,5,5,'=SUM(A1)\r\n%,10,0.5,\"'@a,\"\"b\"\"\"\r\n=,,0.5,'-x\ty\r\n", Tape.ToCsv(lines, new Rounding()));
-            Assert.EndsWith("=\t\t0.5\t-x y\r\n", Tape.ToCsv(lines, new Rounding(), '\t'));
+            Assert.EndsWith("=\t\t0.5\t'-x y\r\n", Tape.ToCsv(lines, new Rounding(), '\t'));
         }
 
         [Fact]
