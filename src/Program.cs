@@ -137,7 +137,7 @@ namespace QuareDex
 
             toast = new Timer { Interval = 2500 };
             // When the toast expires the status line is redrawn with the normal information.
-            toast.Tick += (s, e) => { toast.Stop(); Refresh0(); };
+            toast.Tick += (s, e) => { toast.Stop(); Show0(); };
 
             LoadAll();
             Refresh0();
