@@ -24,6 +24,7 @@ namespace QuareDex
         decimal taxRate = 10m;
         string entry = "", pendingOp = "+";                 // 今入力中の数、記号未確定の足し引き
         Result res;
+        bool tapeUnread;                                    // あるのに読めなかった tape.txt は上書きしない
 
         ListBox list;
         Label disp, info, opMark;
@@ -618,7 +619,7 @@ namespace QuareDex
             try
             {
                 Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "tape.txt"), Tape.Save(tape), new System.Text.UTF8Encoding(false));
+                if (!tapeUnread) File.WriteAllText(Path.Combine(dir, "tape.txt"), Tape.Save(tape), new System.Text.UTF8Encoding(false));
                 // When minimized or maximized, the normal-state bounds are saved so the window
                 // reopens at its usual size.
                 var b = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
@@ -635,7 +636,7 @@ namespace QuareDex
         void LoadAll()
         {
             try { tape = Tape.Load(File.ReadAllText(Path.Combine(dir, "tape.txt"), System.Text.Encoding.UTF8)); }
-            catch { tape = new List<Line>(); }
+            catch { tape = new List<Line>(); tapeUnread = File.Exists(Path.Combine(dir, "tape.txt")); }
             // Default position near the top-right of the primary screen, used when no valid saved
             // position is found.
             var wa = Screen.PrimaryScreen.WorkingArea;
