@@ -60,25 +60,22 @@ namespace QuareDex
             var digMenu = new ToolStripMenuItem("小数のけた");
             foreach (int d in new[] { -1, 0, 1, 2, 3 })
             {
-                int dd = d;
                 var mi = new ToolStripMenuItem(d < 0 ? "F（そのまま）" : d == 0 ? "0（整数）" : d.ToString()) { Tag = d };
-                mi.Click += (s, e) => { rd.Digits = dd; Changed(false); };
+                mi.Click += (s, e) => { rd.Digits = d; Changed(false); };
                 digMenu.DropDownItems.Add(mi);
             }
             var modeMenu = new ToolStripMenuItem("はした");
             foreach (var mode in new[] { RoundMode.Cut, RoundMode.Half, RoundMode.Up })
             {
-                RoundMode mm = mode;
                 var mi = new ToolStripMenuItem(mode == RoundMode.Half ? "四捨五入" : mode == RoundMode.Cut ? "切り捨て" : "切り上げ") { Tag = mode };
-                mi.Click += (s, e) => { rd.Mode = mm; Changed(false); };
+                mi.Click += (s, e) => { rd.Mode = mode; Changed(false); };
                 modeMenu.DropDownItems.Add(mi);
             }
             var taxMenu = new ToolStripMenuItem("税率");
             foreach (decimal tr in new[] { 10m, 8m })
             {
-                decimal tt = tr;
                 var mi = new ToolStripMenuItem(tr + "%") { Tag = tr };
-                mi.Click += (s, e) => { taxRate = tt; Changed(false); };
+                mi.Click += (s, e) => { taxRate = tr; Changed(false); };
                 taxMenu.DropDownItems.Add(mi);
             }
             // The new topmost state is saved at once and the check marks refreshed.
