@@ -443,7 +443,7 @@ namespace QuareDex
             var e = Entry();
             disp.Text = entry.Length > 0
                 ? (e != null ? Tape.Fmt(e.Value, -1) + (entry.EndsWith(".") ? "." : "") : entry)
-                : Tape.Fmt(res.Pending ? res.Current : (res.Totals.Count > 0 ? res.Totals.Last() : (decimal?)null) ?? 0, rd.Digits);
+                : Tape.Fmt(res.Pending ? res.Current : (res.Totals.Count > 0 ? res.Totals.Last() : 0), rd.Digits);
             opMark.Text = res.Pending || entry.Length > 0 ? (pendingOp == "-" ? "−" : pendingOp) : "=";
             // While a toast is showing, the status line is left alone so the message stays up for
             // the timer's 2.5 seconds.
@@ -550,7 +550,7 @@ namespace QuareDex
         void CopyAnswer()
         {
             var e = Entry();
-            decimal v = e ?? (res.Pending ? res.Current : (res.Totals.Count > 0 ? res.Totals.Last() : (decimal?)null) ?? 0);
+            decimal v = e ?? (res.Pending ? res.Current : (res.Totals.Count > 0 ? res.Totals.Last() : 0));
             try
             {
                 Clipboard.SetText(rd.Digits >= 0
