@@ -658,7 +658,7 @@ namespace QuareDex
                         // A saved position is used only if it is at least the minimum width and
                         // still overlaps some screen's working area, so the window cannot open
                         // off-screen after a monitor change.
-                        if (rc.Width >= 300 && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(rc))) Bounds = rc;
+                        if (rc.Width >= MinimumSize.Width && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(rc))) Bounds = rc;
                     }
                 }
             }
