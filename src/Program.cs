@@ -135,10 +135,10 @@ namespace QuareDex
 
             toast = new Timer { Interval = 2500 };
             // When the toast expires the status line is redrawn with the normal information.
-            toast.Tick += (s, e) => { toast.Stop(); Show0(); };
+            toast.Tick += (s, e) => { toast.Stop(); ShowDisplay(); };
 
             LoadAll();
-            Refresh0();
+            RefreshAll();
             FormClosing += (s, e) => SaveAll();
             // Trim is deferred with BeginInvoke so it runs after the first paint has finished.
             Shown += (s, e) => BeginInvoke(new Action(Trim));
@@ -199,7 +199,7 @@ namespace QuareDex
                 case "GT":
                     if (res.Totals.Count == 0) { Toast("GT は = の答えの合計です"); return; }
                     entry = res.GT.ToString(CultureInfo.InvariantCulture);
-                    Show0();
+                    ShowDisplay();
                     Toast("GT " + Tape.Fmt(res.GT, rd.Digits) + "（続けて + などで使えます）");
                     return;
                 case "メモ":
@@ -224,7 +224,7 @@ namespace QuareDex
                 default:
                     return;
             }
-            Show0();
+            ShowDisplay();
         }
 
         decimal? Entry()
@@ -368,7 +368,7 @@ namespace QuareDex
 
         void ClearAll()
         {
-            if (tape.Count == 0) { entry = ""; Show0(); return; }
+            if (tape.Count == 0) { entry = ""; ShowDisplay(); return; }
             Snap();
             tape.Clear();
             entry = ""; pendingOp = "+";
@@ -405,7 +405,7 @@ namespace QuareDex
             var nums = cb.Split(new[] { '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(x => Tape.ParseNum(x)).Where(x => x != null).Select(x => x.Value).ToList();
             if (nums.Count == 0) { Toast("貼れる数がありませんでした"); return; }
             // A single pasted number only fills the entry and changes no tape lines.
-            if (nums.Count == 1) { entry = nums[0].ToString(CultureInfo.InvariantCulture); Show0(); return; }
+            if (nums.Count == 1) { entry = nums[0].ToString(CultureInfo.InvariantCulture); ShowDisplay(); return; }
             Snap();
             // A number already being typed is committed with its operator before the pasted
             // values.
@@ -429,13 +429,13 @@ namespace QuareDex
             // Scrolls so the last line sits at the bottom: the first visible index is the line
             // count minus the number of rows that fit.
             if (scroll && tape.Count > 0) list.TopIndex = Math.Max(0, tape.Count - list.ClientSize.Height / list.ItemHeight);
-            Show0();
+            ShowDisplay();
             SaveAll();
         }
 
-        void Refresh0() { Changed(); }
+        void RefreshAll() { Changed(); }
 
-        void Show0()
+        void ShowDisplay()
         {
             // res can still be null on the first call from the constructor, before Changed has
             // run.
