@@ -591,7 +591,7 @@ namespace QuareDex
             if (tape.Count == 0) { Toast("テープが空です"); return; }
             var text = DateTime.Now.ToString("yyyy/MM/dd HH:mm") + "\n" + Tape.ToText(tape, rd);
             using (var pd = new System.Drawing.Printing.PrintDocument { DocumentName = "ネコテープ電卓" })
-            using (var mono2 = new System.Drawing.Font("MS Gothic", 10.5f))
+            using (var printFont = new Font("MS Gothic", 10.5f))
             {
                 var lines = text.Replace("\r", "").Split('\n');
                 // at is captured by the PrintPage handler and advances across pages, so each page
@@ -599,8 +599,8 @@ namespace QuareDex
                 int at = 0;
                 pd.PrintPage += (s, e) =>
                 {
-                    float y = e.MarginBounds.Top, lh = mono2.GetHeight(e.Graphics);
-                    while (at < lines.Length && y + lh < e.MarginBounds.Bottom) { e.Graphics.DrawString(lines[at++], mono2, Brushes.Black, e.MarginBounds.Left, y); y += lh; }
+                    float y = e.MarginBounds.Top, lh = printFont.GetHeight(e.Graphics);
+                    while (at < lines.Length && y + lh < e.MarginBounds.Bottom) { e.Graphics.DrawString(lines[at++], printFont, Brushes.Black, e.MarginBounds.Left, y); y += lh; }
                     // Requests another page until every line has been drawn.
                     e.HasMorePages = at < lines.Length;
                 };
